@@ -1,0 +1,11 @@
+namespace Belvador.Mine
+{
+    /// <summary>
+    /// Values are explicit and sparse; keep existing numbers unchanged when adding battery types.
+    /// </summary>
+    public enum eGatewayBattery
+    {
+        Line = 3,
+        LiPo_Cellular = 12
+    }
+}
