@@ -94,16 +94,16 @@ namespace Belvador.Mine
         {
             switch (section)
             {
-                case eConfigSection.GeneralConfig1:
+                case eConfigSection.General_1:
                     FillGeneralConfig1(configData);// General 1
                     break;
-                case eConfigSection.GeneralConfig2:
+                case eConfigSection.General_2:
                     FillGeneralConfig2(configData);// General 2
                     break;
-                case eConfigSection.ProfileConfig1:
+                case eConfigSection.Profile_1:
                     FillProfileConfig1(configData);// Profile 1
                     break;
-                case eConfigSection.ProfileConfig2:// Profile 2
+                case eConfigSection.Profile_2:// Profile 2
                     FillProfileConfig2(configData);
                     break;
             }
@@ -182,13 +182,13 @@ namespace Belvador.Mine
         {
             switch (section)
             {
-                case eConfigSection.GeneralConfig1:
+                case eConfigSection.General_1:
                     return GeneralConfig1();// General 1
-                case eConfigSection.GeneralConfig2:
+                case eConfigSection.General_2:
                     return GeneralConfig2();// General 2
-                case eConfigSection.ProfileConfig1:
+                case eConfigSection.Profile_1:
                     return ProfileConfig1();// Profile 1
-                case eConfigSection.ProfileConfig2:// Profile 2
+                case eConfigSection.Profile_2:// Profile 2
                     return ProfileConfig2();
             }
             // Sections not listed here yield null, so callers must check the result before
@@ -201,7 +201,7 @@ namespace Belvador.Mine
             byte[] data = new byte[22];
             data[0] = (byte)eMessageType.ConfigurationSetSensorCommand;
             Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(SensorID)), 0, data, 1, 4);
-            data[5] = (byte)eConfigSection.GeneralConfig1;
+            data[5] = (byte)eConfigSection.General_1;
 
             uint parentSensorID = uint.MaxValue;
             UInt16 sensorType = (UInt16)BelvadorApplication;
@@ -243,7 +243,7 @@ namespace Belvador.Mine
             byte[] data = new byte[22];
             data[0] = (byte)eMessageType.ConfigurationSetSensorCommand;
             Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(SensorID)), 0, data, 1, 4);
-            data[5] = (byte)eConfigSection.GeneralConfig2;
+            data[5] = (byte)eConfigSection.General_2;
 
             data[6] = Convert.ToByte(RetryCount); ;
             data[7] = Convert.ToByte(Recovery); ;
@@ -263,7 +263,7 @@ namespace Belvador.Mine
             byte[] data = new byte[22];
             data[0] = (byte)eMessageType.ConfigurationSetSensorCommand;
             Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(SensorID)), 0, data, 1, 4);
-            data[5] = (byte)eConfigSection.ProfileConfig1;
+            data[5] = (byte)eConfigSection.Profile_1;
 
             // If the profile is neither measurement nor counter, only the six-byte header is set
             // and the rest of the packet stays zero.
@@ -301,7 +301,7 @@ namespace Belvador.Mine
             byte[] data = new byte[22];
             data[0] = (byte)eMessageType.ConfigurationSetSensorCommand;
             Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(SensorID)), 0, data, 1, 4);
-            data[5] = (byte)eConfigSection.ProfileConfig2;
+            data[5] = (byte)eConfigSection.Profile_2;
 
 
             if (_ApplicationBase.ProfileType((ushort)BelvadorApplication) == eApplicationProfileType.Measurement)
@@ -328,16 +328,16 @@ namespace Belvador.Mine
         {
             switch (section)
             {
-                case eConfigSection.GeneralConfig1:
+                case eConfigSection.General_1:
                     GeneralConfigDirty = true;// General 1
                     break;
-                case eConfigSection.GeneralConfig2:
+                case eConfigSection.General_2:
                     GeneralConfig2Dirty = true;// General 2
                     break;
-                case eConfigSection.ProfileConfig1:
+                case eConfigSection.Profile_1:
                     ProfileConfigDirty = true;// Profile 1
                     break;
-                case eConfigSection.ProfileConfig2:// Profile 2
+                case eConfigSection.Profile_2:// Profile 2
                     ProfileConfig2Dirty = true;
                     break;
             }

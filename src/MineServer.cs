@@ -41,7 +41,7 @@ namespace Belvador.Mine
         {
             switch (protocol)
             {
-                case eMineListenerProtocol.TCP_UDP:
+                case eMineListenerProtocol.TCPAndUDP:
                     TCPSocket = new MineTCPSocket(this, address, port);
                     UDPSocket = new MineUDPSocket(this, address, port);
                     break;
@@ -138,7 +138,7 @@ namespace Belvador.Mine
                 {
                     return DataAccess.FindGateway(gatewayID);
                 }
-                return _Gateways[gatewayID];
+                return _Gateways.TryGetValue(gatewayID, out Gateway gateway) ? gateway : null;
             }
             catch (Exception ex)
             {

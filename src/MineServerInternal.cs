@@ -94,7 +94,7 @@ namespace Belvador.Mine
                     {
                         Message = DecryptPacket(sensorGateway, Message);
 
-                        if (!Enum.IsDefined(typeof(BaseApplication.eGatewayMessageType), int.Parse(Message[12].ToString())))
+                        if (!Enum.IsDefined(typeof(eGatewayMessageType), int.Parse(Message[12].ToString())))
                         {
                             failedDecryptionCheck = true;
                         }
@@ -155,7 +155,7 @@ namespace Belvador.Mine
                     {
                         return ProcessPacket(newPacket, sensorGateway);
                     }
-                    else if (newPacket.Response == (int)eGatewayMessageType.StartUpCommand)
+                    else if (newPacket.Response == (int)eGatewayMessageType.Startup_Message)
                     {
                         eGatewayType type = (eGatewayType)newPacket.MessageCount;
 
@@ -206,7 +206,7 @@ namespace Belvador.Mine
 
             switch (packet.Response)
             {
-                case (int)eGatewayMessageType.ActiveData:       //Standard data transfer or continued data transfer
+                case (int)eGatewayMessageType.Data:       //Standard data transfer or continued data transfer
                     {
                         if (!isRepeatPacket)
                         {
@@ -231,7 +231,7 @@ namespace Belvador.Mine
                         }
                     }
                     break;
-                case (int)eGatewayMessageType.DataAckWithMoreData:    //Down transfer of messages via serial, but these received two-way
+                case (int)eGatewayMessageType.Sensor_Configuration:    //Down transfer of messages via serial, but these received two-way
                     {
                         responseBufferWithAdditionalData = SendDownMessages(packet, sensorGateway, responseBuffer, responseBufferWithAdditionalData);
 
@@ -242,19 +242,19 @@ namespace Belvador.Mine
                         }
                     }
                     break;
-                case (int)eGatewayMessageType.GetSensorIDList:
+                case (int)eGatewayMessageType.Sensor_List:
                     {
                         responseBufferWithAdditionalData = SensorIDList(sensorGateway, packet, responseBuffer);
                     }
                     break;
-                case (int)eGatewayMessageType.GetGatewayConfigPage:
+                case (int)eGatewayMessageType.Gateway_Configuration_Updated:
                     {
                         sensorGateway.IsDirty = false;
                         saveGateway = true;
                         responseBufferWithAdditionalData = ReturnZeroAck(responseBuffer);
                     }
                     break;
-                case (int)eGatewayMessageType.ResetNetwork:
+                case (int)eGatewayMessageType.Network_Was_Reset:
                     {
                         sensorGateway.SendResetNetworkRequest = false;
                         saveGateway = true;
@@ -272,7 +272,7 @@ namespace Belvador.Mine
                         responseBufferWithAdditionalData = ReturnEmptyAck(responseBuffer);
                     }
                     break;
-                case (int)eGatewayMessageType.UpdateServerAddress:
+                case (int)eGatewayMessageType.Gateway_Configuration:
                     {
                         responseBufferWithAdditionalData = SaveGatewayConfiguration(sensorGateway, responseBuffer, packet.Message, packet.Version);
                         saveGateway = true;
@@ -283,7 +283,7 @@ namespace Belvador.Mine
                         responseBufferWithAdditionalData = ReturnEmptyAck(responseBuffer);
                     }
                     break;
-                case (int)eGatewayMessageType.StartUpCommand:
+                case (int)eGatewayMessageType.Startup_Message:
                     {
                         RecordGatewayStartup(sensorGateway, packet);
 
@@ -495,16 +495,16 @@ namespace Belvador.Mine
             Sensor sensor = FindSensor(Convert.ToUInt32(e.SensorID));
             switch ((eConfigSection)e.ConfigSection)
             {
-                case eConfigSection.SENSOR_GENERAL:
+                case eConfigSection.General_1:
                     sensor.GeneralConfigDirty = false;
                     break;
-                case eConfigSection.SENSOR_GENERAL2:
+                case eConfigSection.General_2:
                     sensor.GeneralConfig2Dirty = false;
                     break;
-                case eConfigSection.SENSOR_PROFILE:
+                case eConfigSection.Profile_1:
                     sensor.ProfileConfigDirty = false;
                     break;
-                case eConfigSection.SENSOR_PROFILE2:
+                case eConfigSection.Profile_2:
                     sensor.ProfileConfig2Dirty = false;
                     break;
                 default:
@@ -667,7 +667,7 @@ namespace Belvador.Mine
 
             if (SensorGateway.DecryptFailureDate.AddMinutes(60) < DateTime.UtcNow)
             {
-                Packet.Response = (int)eGatewayMessageType.StartUpCommand;
+                Packet.Response = (int)eGatewayMessageType.Startup_Message;
                 Packet.Security = 0;
                 byte[] message = ReturnStartupPacket(SensorGateway, ResponseHeader(Packet));
                 clientStream.Write(message, 0, message.Length);
@@ -687,7 +687,7 @@ namespace Belvador.Mine
 
             if (SensorGateway.DecryptFailureDate.AddMinutes(1) < DateTime.UtcNow)
             {
-                Packet.Response = (int)eGatewayMessageType.StartUpCommand;
+                Packet.Response = (int)eGatewayMessageType.Startup_Message;
                 Packet.Security = 0;
                 Byte[] message = ReturnStartupPacket(SensorGateway, ResponseHeader(Packet));
                 udpListener.Client.SendTo(message, clientEndPoint);
@@ -704,7 +704,7 @@ namespace Belvador.Mine
 
             if (SensorGateway.DecryptFailureDate.AddMinutes(60) < DateTime.UtcNow)
             {
-                Packet.Response = (int)eGatewayMessageType.StartUpCommand;
+                Packet.Response = (int)eGatewayMessageType.Startup_Message;
                 Packet.Security = 0;
                 Byte[] message = ReturnStartupPacket(SensorGateway, ResponseHeader(Packet));
                 SensorGateway.DecryptFailureDate = DateTime.UtcNow;
@@ -1133,7 +1133,7 @@ namespace Belvador.Mine
                         if (offset > packet.MessageCount)
                         {
                             
-                            MSAPI msg = new MSAPI(sensor.ConfigSection(eConfigSection.SENSOR_GENERAL), 0);
+                            MSAPI msg = new MSAPI(sensor.ConfigSection(eConfigSection.General_1), 0);
 
                             if (commandBuffer.Length + msg.frame.Length > maxFramesLength)
                             {
@@ -1151,7 +1151,7 @@ namespace Belvador.Mine
                         offset++;
                         if (offset > packet.MessageCount)
                         {
-                            MSAPI msg = new MSAPI(sensor.ConfigSection(eConfigSection.SENSOR_GENERAL2), 0);
+                            MSAPI msg = new MSAPI(sensor.ConfigSection(eConfigSection.General_2), 0);
 
                             if (commandBuffer.Length + msg.frame.Length > maxFramesLength)
                             {
@@ -1169,7 +1169,7 @@ namespace Belvador.Mine
                         offset++;
                         if (offset > packet.MessageCount)
                         {
-                            MSAPI msg = new MSAPI(sensor.ConfigSection(eConfigSection.SENSOR_PROFILE), 0);
+                            MSAPI msg = new MSAPI(sensor.ConfigSection(eConfigSection.Profile_1), 0);
 
                             if (commandBuffer.Length + msg.frame.Length > maxFramesLength)
                             {
@@ -1187,7 +1187,7 @@ namespace Belvador.Mine
                         offset++;
                         if (offset > packet.MessageCount)
                         {
-                            MSAPI msg = new MSAPI(sensor.ConfigSection(eConfigSection.SENSOR_PROFILE2), 0);
+                            MSAPI msg = new MSAPI(sensor.ConfigSection(eConfigSection.Profile_2), 0);
 
                             if (commandBuffer.Length + msg.frame.Length > maxFramesLength)
                             {
@@ -1687,7 +1687,7 @@ namespace Belvador.Mine
         {
             try
             {
-                Array.Copy(BitConverter.GetBytes(Convert.ToByte(responseCommand)), 0, responseBuffer, 14, 1);
+                responseBuffer[14] = Convert.ToByte(responseCommand);
             }
             catch (Exception ex)
             {

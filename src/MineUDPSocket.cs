@@ -161,7 +161,7 @@ namespace Belvador.Mine
                         }
                         else if (str.ToLower().StartsWith("gwp="))
                         {
-                            uint gatewayID = Convert.ToUInt32(str.ToLower().Replace("gwp=", "").Replace("/0", ""));
+                            uint gatewayID = Convert.ToUInt32(str.ToLower().Replace("gwp=", "").Replace("\0", ""));
                             Gateway g = ServerInstance.FindGateway(gatewayID);
                             if (g != null)
                             {

@@ -6,6 +6,7 @@ namespace Belvador.Mine
     public enum eGatewayBattery
     {
         Line = 3,
+        Lithium9V = 4,
         LiPo_Cellular = 12
     }
 }

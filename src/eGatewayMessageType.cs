@@ -1,7 +1,7 @@
 namespace Belvador.Mine
 {
     /// <summary>
-    /// Numbers are explicit with gaps at 6, 7 and 9; never renumber existing kinds.
+    /// Numbers are explicit; never renumber existing kinds.
     /// </summary>
     public enum eGatewayMessageType
     {
@@ -11,8 +11,12 @@ namespace Belvador.Mine
         Gateway_Configuration_Updated = 3,
         Network_Was_Reset = 4,
         Gateway_Was_Reset = 5,
+        FirmwareInitiateRequest = 6,
+        GatewaySettingsRequest = 7,
         Gateway_Configuration = 8,
+        FirmwarePackage = 9,
         Status_Information = 10,
         Startup_Message = 11,
+        TracePacket = 12,
     }
 }

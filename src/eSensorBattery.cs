@@ -11,6 +11,14 @@ namespace Belvador.Mine
         AAx2 = 2,
         AAx1 = 6,
         AAx1r = 7,
-        CR123 = 9
+        CR123 = 9,
+        Type_AA_Alkaline = 10,
+        Type_AA_Lithium = 11,
+        Type_AAA_Lithium = 12,
+        Type_D_WaterTight_Lithium = 13,
+        TADIRAN3 = 14,
+        FANSO3 = 15,
+        EEMB = 16,
+        Type_SAFT = 17
     }
 }
