@@ -277,6 +277,23 @@ namespace Belvador.Mine.Tests
         }
 
         [Theory]
+        [InlineData("2.2.0.0", 1)]
+        [InlineData("", 0)]
+        public void SensorList_SaysMoreIDsWait_OnlyFromRadioFirmware22(string radioFirmware, int moreWait)
+        {
+            MineServer server = Server();
+            Gateway gateway = Register(server, 100);
+            gateway.RadioFirmwareVersion = radioFirmware;
+            for (uint id = 1; id <= 201; id++)
+                server.RegisterSensor(100, new Sensor(id, eSensorApplication.Temperature, "1.0.0.0", "GEN1"));
+
+            byte[] answer = server.ProcessBytes(Packet(100, eGatewayMessageType.Sensor_List, 0));
+
+            Assert.Equal(200, BitConverter.ToUInt16(answer, 16));
+            Assert.Equal(moreWait, answer[15]);
+        }
+
+        [Theory]
         [InlineData(eGatewayMessageType.FirmwareInitiateRequest)]
         [InlineData(eGatewayMessageType.FirmwarePackage)]
         [InlineData(eGatewayMessageType.TracePacket)]
