@@ -117,10 +117,10 @@ namespace Belvador.Mine
 
         private void FillGeneralConfig1(byte[] configData)
         {
-            // Seconds in the received payload are turned back into minutes by integer division, so
-            // fractions are dropped; for example, a stored 1 second reads back as 0 minutes.
-            ActiveStateInterval = Convert.ToUInt16(BitConverter.ToUInt16(configData, 10) / 60);
-            ReportInterval = Convert.ToUInt16(BitConverter.ToUInt16(configData, 12) / 60);
+            // Seconds in the received payload are turned back into minutes, fractions kept, so a
+            // sub-minute interval does not read back as 0 minutes.
+            ActiveStateInterval = BitConverter.ToUInt16(configData, 10) / 60.0;
+            ReportInterval = BitConverter.ToUInt16(configData, 12) / 60.0;
             TransmitIntervalLink = Convert.ToInt32(configData[14]);
         }
 

@@ -321,6 +321,7 @@ namespace Belvador.Mine
                 throw new ArgumentException("Sensor not found");
 
             sensor.ActionControlCommands.Clear();
+            sensor.PendingActionControlCommand = false;
             sensor.ActionControlCommandIsUrgent = false;
         }
 
@@ -347,7 +348,9 @@ namespace Belvador.Mine
                     {
                         try
                         {
-                            this.OnLogException(ex, " MineServer." + (new System.Diagnostics.StackFrame(1)).GetMethod().Name);
+                            // A listener of the log event that throws is not logged through that event again
+                            if (!(eventArgs is HandleLogExceptionEventArgs))
+                                this.OnLogException(ex, " MineServer." + (new System.Diagnostics.StackFrame(1)).GetMethod().Name);
                         }
                         catch
                         {

@@ -36,7 +36,7 @@ namespace Belvador.Mine
             byte[] response = new byte[0];
             try
             {
-                _RunningPackets++;
+                System.Threading.Interlocked.Increment(ref _RunningPackets);
 
                 if (Message.Length < 16)
                 {
@@ -177,7 +177,7 @@ namespace Belvador.Mine
             }
             finally
             {
-                _RunningPackets--;
+                System.Threading.Interlocked.Decrement(ref _RunningPackets);
             }
 
             throw new Exception(string.Format("Gateway {0} not registered.", tempGatewayId));
@@ -382,7 +382,7 @@ namespace Belvador.Mine
                             string badFrameCommand = BitConverter.ToString(frame);
                             badFrameCommand = badFrameCommand.Replace("-", "");
                             OnLogException(new Exception("CRC failed for packet- " + badFrameCommand), "MineServer.ParseMessage(byte[] message, int StartIndex, long APNID)");
-                            index = index + 1;
+                            index = index + FrameLen + 4;
                             return null;
                         }
 
@@ -1346,7 +1346,7 @@ namespace Belvador.Mine
                         gateway.ReportInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DataHeaderLength + 12)) / 60.0;
                         gateway.NetworkListInterval = Convert.ToInt32(BitConverter.ToUInt32(configurationPage, DataHeaderLength + 16) / 60);
                         gateway.Port = BitConverter.ToUInt16(configurationPage, DataHeaderLength + 20);
-                        gateway.PollInterval = (BitConverter.ToUInt32(configurationPage, DataHeaderLength + 34)) / 60.0;
+                        gateway.PollInterval = (BitConverter.ToUInt16(configurationPage, DataHeaderLength + 34)) / 60.0;
                         gateway.AutoConfigTime = (BitConverter.ToUInt16(configurationPage, DataHeaderLength + 52));
 
                         if (configurationPage[DataHeaderLength + 64 + 4] == 0)// Check if index four is zero to determine if IP Address
@@ -1367,7 +1367,7 @@ namespace Belvador.Mine
 
                         byte[] key = new byte[16];
                         Array.Copy(configurationPage, DataHeaderLength + 36, key, 0, 16);
-                        gateway.EncryptionKey = key;
+                        gateway.PreSharedKey = key;
 
                         gateway.AutoConfigTime = (BitConverter.ToUInt16(configurationPage, DataHeaderLength + 52));
 
@@ -1418,7 +1418,10 @@ namespace Belvador.Mine
             gateway.Port = BitConverter.ToUInt16(configurationPage, DHL + 40);
             gateway.ObserveAware = Convert.ToBoolean(BitConverter.ToUInt16(configurationPage, DHL + 42));
 
-            gateway.ServerHostAddress = ExtractNullTermString(configurationPage, DHL + 44, 32);
+            if (configurationPage[DHL + 44 + 4] == 0)  // Check if index four is zero to determine if IP Address
+                gateway.ServerHostAddress = ExtractIP(configurationPage, DHL + 44);
+            else
+                gateway.ServerHostAddress = ExtractNullTermString(configurationPage, DHL + 44, 32);
             gateway.GPSReportInterval = BitConverter.ToUInt32(configurationPage, DHL + 170);
             gateway.CellAPNName = ExtractNullTermString(configurationPage, DHL + 182, 32);
         }
@@ -1449,7 +1452,7 @@ namespace Belvador.Mine
             gateway.DefaultRouterIP = ExtractIP(configurationPage, DHL + 24);
             gateway.DisableNetworkOnServerError = Convert.ToBoolean(configurationPage[DHL + 29]);
             gateway.PollInterval = BitConverter.ToUInt16(configurationPage, DHL + 30) / 60.0;
-            gateway.ReportInterval = BitConverter.ToUInt32(configurationPage, DHL + 32) / 60u;
+            gateway.ReportInterval = BitConverter.ToUInt32(configurationPage, DHL + 32) / 60.0;
             gateway.NetworkListInterval = BitConverter.ToUInt32(configurationPage, DHL + 36) / 60u;
             gateway.Port = BitConverter.ToUInt16(configurationPage, DHL + 40);
             gateway.ObserveAware = configurationPage[DHL + 42] != 0;

@@ -114,7 +114,7 @@ namespace Belvador.Mine
 
             try
             {
-                _RunningClients++;
+                System.Threading.Interlocked.Increment(ref _RunningClients);
                 networkStream.ReadTimeout = 30 * 1000;
 
                 while (true)
@@ -158,7 +158,7 @@ namespace Belvador.Mine
             {
                 try
                 {
-                    _RunningClients--;
+                    System.Threading.Interlocked.Decrement(ref _RunningClients);
                     tcpClient.Close();
                 }
                 catch (Exception)

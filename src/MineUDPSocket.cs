@@ -106,6 +106,7 @@ namespace Belvador.Mine
                         ServerInstance.OnLogException(ex, "MineUDPSocket.HandleUDPRequestAsync(IAsyncResult ar) -> UdpSocket.EndReceiveFrom(ar, ref clientEP) innerException:" + ex.InnerException);
                         listener.Close();
                         UdpClient replacementListener = new UdpClient(localEP);
+                        UDPListener = replacementListener;
                         replacementListener.BeginReceive(HandleUDPRequestAsync, replacementListener);
                         return;
                     }
@@ -144,7 +145,7 @@ namespace Belvador.Mine
         {
             try
             {
-                _RunningClients++;
+                System.Threading.Interlocked.Increment(ref _RunningClients);
 
                 int MessageLength = Message.Length;
 
@@ -222,7 +223,7 @@ namespace Belvador.Mine
 
                 if (invalidKey)
                 {
-                    ServerInstance.resetDataAck(gateway, packet, UDPListener, clientEndPoint);
+                    ServerInstance.resetDataAck(gateway, packet, udpListener, clientEndPoint);
                     return;
                 }
 
@@ -289,7 +290,7 @@ namespace Belvador.Mine
             }
             finally
             {
-                _RunningClients--;
+                System.Threading.Interlocked.Decrement(ref _RunningClients);
             }
         }
 

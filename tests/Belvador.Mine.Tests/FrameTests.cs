@@ -73,14 +73,16 @@ namespace Belvador.Mine.Tests
             MineServer server = Server();
             Register(server, 100, eGatewayType.USB, 1001);
             List<string> logged = new List<string>();
+            server.LogException += (sender, e) => throw new InvalidOperationException("listener failed");
             server.LogException += (sender, e) => logged.Add(e.Exception.Message);
             byte[] bad = Reading(85, 1001, 2, 0, -70, 2950, new byte[] { 0x01, 0x00 });
             bad[bad.Length - 1] ^= 0xFF;
 
-            List<SensorMessage> messages = Readings(server, Reading(85, 1001, 2, 0, -70, 2950, new byte[] { 0x05, 0x00 }), bad);
+            List<SensorMessage> messages = Readings(server, Reading(85, 1001, 2, 0, -70, 2950, new byte[] { 0x05, 0x00 }), bad,
+                Reading(85, 1001, 2, 0, -70, 2950, new byte[] { 0x06, 0x00 }));
 
-            Assert.Equal(5L, Assert.Single(messages).Data.Single().Value);
-            Assert.Contains(logged, m => m.StartsWith("CRC failed"));
+            Assert.Equal(new[] { 5L, 6L }, messages.Select(m => (long)m.Data.Single().Value));
+            Assert.StartsWith("CRC failed", Assert.Single(logged));
         }
 
         [Fact]
@@ -202,10 +204,13 @@ namespace Belvador.Mine.Tests
             BitConverter.GetBytes(5).CopyTo(profile, 4);
             BitConverter.GetBytes(-100).CopyTo(profile, 8);
             BitConverter.GetBytes(500).CopyTo(profile, 12);
+            byte[] general = new byte[15];
+            BitConverter.GetBytes((ushort)30).CopyTo(general, 12);
 
-            server.ProcessBytes(Packet(100, eGatewayMessageType.Data, 2, Payload(Time,
+            server.ProcessBytes(Packet(100, eGatewayMessageType.Data, 3, Payload(Time,
                 Frame(0x30, 1001, (byte)eConfigSection.Profile_1),
-                Frame(0x31, 1001, new byte[] { (byte)eConfigSection.Profile_1 }.Concat(profile).ToArray())), more: true));
+                Frame(0x31, 1001, new byte[] { (byte)eConfigSection.Profile_1 }.Concat(profile).ToArray()),
+                Frame(0x31, 1001, new byte[] { (byte)eConfigSection.General_1 }.Concat(general).ToArray())), more: true));
 
             Assert.False(sensor.ProfileConfigDirty);
             Assert.True(sensor.ProfileConfig2Dirty);
@@ -213,7 +218,8 @@ namespace Belvador.Mine.Tests
             Assert.Equal(5, sensor.Hysteresis);
             Assert.Equal(-100, sensor.MinimumThreshold);
             Assert.Equal(500, sensor.MaximumThreshold);
-            Assert.Equal(new[] { sensor, sensor }, persisted);
+            Assert.Equal(0.5, sensor.ReportInterval);
+            Assert.Equal(new[] { sensor, sensor, sensor }, persisted);
         }
 
         [Fact]
