@@ -1,7 +1,5 @@
-using BaseApplication;
 using System;
 using System.Collections.Generic;
-using System.Text;
 
 namespace Belvador.Mine
 {

@@ -1,4 +1,3 @@
-using Belvador;
 using System;
 
 namespace Belvador.Mine

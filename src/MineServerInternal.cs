@@ -4,14 +4,9 @@ using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Collections.Generic;
-using Belvador;
 using System.Linq;
 using BaseApplication;
-using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
-using Org.BouncyCastle.Crypto.Encodings;
-using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Parameters;
 using System.Numerics;
 
 namespace Belvador.Mine

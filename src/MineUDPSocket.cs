@@ -1,12 +1,8 @@
-using BaseApplication;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.Net;
 using System.Net.Sockets;
-
-using Belvador.Mine;
 
 namespace Belvador.Mine
 {

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using BaseApplication;
 using BelvadorApi;
-using System.Net.Http;
-using System.Numerics;
-using System.Net.Http.Headers;
-using System.ComponentModel.DataAnnotations.Schema;
 using BelvadorAPN;
 
 namespace Belvador.Mine
