@@ -272,7 +272,7 @@ namespace Belvador.Mine
         {
             try
             {                
-                double voltage = (Convert.ToInt32(reportedVoltage * 1000) & (int)0x7FFF) / 1000.0;
+                double voltage = (Convert.ToInt32(reportedVoltage * 1000) & 0x7FFF) / 1000.0;
                 if (voltage <= zero)
                     return 0;
 

@@ -186,16 +186,16 @@ namespace Belvador.Mine
 				if (_AssignedSensors.ContainsKey(gatewayID) && _AssignedSensors[gatewayID].Find(delegate(uint id) { return id == sensor.SensorID; }) != 0)
 					throw new ArgumentException(string.Format("SensorID {0} is already assigned to gatewayID {1}", sensor.SensorID, gatewayID), "sensor");
 
-				if (!_Sensors.ContainsKey(Convert.ToUInt32(sensor.SensorID)))
-                    _Sensors.Add(Convert.ToUInt32(sensor.SensorID), sensor);
+				if (!_Sensors.ContainsKey(sensor.SensorID))
+                    _Sensors.Add(sensor.SensorID, sensor);
 
-				if (!_AssignedSensors.ContainsKey(Convert.ToUInt32(gatewayID)))
+				if (!_AssignedSensors.ContainsKey(gatewayID))
 				{
 					_AssignedSensors[gatewayID] = new List<uint>();
 				}
-				if (!_AssignedSensors[gatewayID].Contains(Convert.ToUInt32(sensor.SensorID)))
+				if (!_AssignedSensors[gatewayID].Contains(sensor.SensorID))
 				{
-					_AssignedSensors[gatewayID].Add(Convert.ToUInt32(sensor.SensorID));
+					_AssignedSensors[gatewayID].Add(sensor.SensorID);
 				}
                 if(gateway.GatewayType == eGatewayType.MT004E && sensor.GenerationType == eFirmwareGeneration.Fourth.ToString())
                 {
@@ -267,10 +267,9 @@ namespace Belvador.Mine
                 List<Sensor> sensorsByGateway = new List<Sensor>();
                 List<uint> sensorListByGateway = new List<uint>();
 
-                UInt32 gwId = Convert.ToUInt32(gatewayID);
-                if (_AssignedSensors.ContainsKey(gwId))
+                if (_AssignedSensors.ContainsKey(gatewayID))
                 {
-                    sensorListByGateway = _AssignedSensors[gwId];
+                    sensorListByGateway = _AssignedSensors[gatewayID];
                 }
 
                 foreach (uint sId in sensorListByGateway)

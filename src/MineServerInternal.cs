@@ -89,7 +89,7 @@ namespace Belvador.Mine
                     {
                         Message = DecryptPacket(sensorGateway, Message);
 
-                        if (!Enum.IsDefined(typeof(eGatewayMessageType), int.Parse(Message[12].ToString())))
+                        if (!Enum.IsDefined(typeof(eGatewayMessageType), (int)Message[12]))
                         {
                             failedDecryptionCheck = true;
                         }
@@ -313,9 +313,8 @@ namespace Belvador.Mine
             return responseBufferWithAdditionalData;
         }
 
-        private void ProcessMessages(object objPacket, Gateway gateway)
+        private void ProcessMessages(InboundPacket packet, Gateway gateway)
         {
-            InboundPacket packet = (InboundPacket)objPacket;
             List<SensorMessage> sensorMessages = new List<SensorMessage>();
             try
             {
@@ -417,8 +416,6 @@ namespace Belvador.Mine
 
                 try
                 {
-                    long value = msg.ExtractCMDAddress();
-
                     //Handle sensordata
                     if (msg.Command == 85 || msg.Command == 86 || msg.Command == 87)
                     {
@@ -433,13 +430,12 @@ namespace Belvador.Mine
                                     byte[] AuthenticationMsg = msg.DM_AuthMsg;
                                     byte[] finalmsg = new byte[32 + AuthenticationMsg.Length];
                                     Array.Copy(sensor.SensorPrint, 0, finalmsg, 0, 32);
-                                    Array.Copy(msg.DM_AuthMsg, 0, finalmsg, 32, AuthenticationMsg.Length);
+                                    Array.Copy(AuthenticationMsg, 0, finalmsg, 32, AuthenticationMsg.Length);
 
                                     Sha3Digest sha = new Sha3Digest(256);
                                     sha.BlockUpdate(finalmsg, 0, finalmsg.Length);
                                     byte[] hashedMsg = new byte[32];
-                                    int offset = 0;
-                                    int len = sha.DoFinal(hashedMsg,offset);                                 
+                                    sha.DoFinal(hashedMsg, 0);
                                     sensorMessage.IsAuthenticated = (msg.DM_AuthCred == BitConverter.ToUInt32(hashedMsg,0));
                                 }
                             }
@@ -458,7 +454,7 @@ namespace Belvador.Mine
                         msg.ParentMsg += new EventHandler<ParentMessageEventArgs>(HandleParentMessage);
                         msg.SensorStatus += new EventHandler<SensorStatusEventArgs>(HandleSensorStatus);
 
-                        string errMsg = msg.RX_SHandler();
+                        msg.RX_SHandler();
 
                         msg.WriteDataAck -= new EventHandler<WriteConfigEventArgs>(HandleWriteDataAck);
                         msg.ReadDataAck -= new EventHandler<ReadConfigEventArgs>(HandleReadDataAck);
@@ -476,7 +472,7 @@ namespace Belvador.Mine
                     }
                     else
                     {
-                        string s = string.Format("MSG Frame: {0}", BitConverter.ToString(msg.frame).Replace("-", string.Empty)); ;
+                        string s = string.Format("MSG Frame: {0}", BitConverter.ToString(msg.frame).Replace("-", string.Empty));
                         OnLogException(new Exception(s, ex), "MineServer.ProcessMessage(MSAPI msg)");
                     }
 
@@ -552,7 +548,7 @@ namespace Belvador.Mine
 
             if (Local_SubVersion.Length == 4)
             {
-                subVersion = string.Format("{0}.{1}.{2}.{3}", (uint)Local_SubVersion[0], (uint)Local_SubVersion[1], (uint)Local_SubVersion[2], (uint)Local_SubVersion[3]);
+                subVersion = string.Format("{0}.{1}.{2}.{3}", Local_SubVersion[0], Local_SubVersion[1], Local_SubVersion[2], Local_SubVersion[3]);
             }
 
             if (Local_SubVersion.Length >= 12)
@@ -658,8 +654,6 @@ namespace Belvador.Mine
 
         internal bool resetDataAck(Gateway SensorGateway, InboundPacket Packet, System.Net.Sockets.NetworkStream clientStream)
         {
-            var dateTime = SensorGateway.DecryptFailureDate;//Modifies the gateway which causes a save.
-
             if (SensorGateway.DecryptFailureDate.AddMinutes(60) < DateTime.UtcNow)
             {
                 Packet.Response = (int)eGatewayMessageType.Startup_Message;
@@ -678,8 +672,6 @@ namespace Belvador.Mine
 
         internal bool resetDataAck(Gateway SensorGateway, InboundPacket Packet, UdpClient udpListener, IPEndPoint clientEndPoint)
         {
-            var dateTime = SensorGateway.DecryptFailureDate;//Modifies the gateway which causes a save.
-
             if (SensorGateway.DecryptFailureDate.AddMinutes(1) < DateTime.UtcNow)
             {
                 Packet.Response = (int)eGatewayMessageType.Startup_Message;
@@ -695,8 +687,6 @@ namespace Belvador.Mine
 
         internal byte[] resetDataAck(Gateway SensorGateway, InboundPacket Packet)
         {
-            var dateTime = SensorGateway.DecryptFailureDate;//Modifies the gateway which causes a save.
-
             if (SensorGateway.DecryptFailureDate.AddMinutes(60) < DateTime.UtcNow)
             {
                 Packet.Response = (int)eGatewayMessageType.Startup_Message;
@@ -751,7 +741,6 @@ namespace Belvador.Mine
             byte[] Packet;
             byte[] ServerHostAddress = ParseIP(gateway.ServerHostAddress);
             byte[] hostAddress;
-            string text = string.Empty;
 
             switch (gateway.GatewayType)
             {
@@ -769,8 +758,8 @@ namespace Belvador.Mine
                             Packet[header.Length + 2 + i] = 0xFF;
                         }
 
-                        Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(uint.MaxValue)), 0, Packet, header.Length + 2 + 4, 4);//capabilities
-                        Array.Copy(BitConverter.GetBytes((UInt16)ushort.MaxValue), 0, Packet, header.Length + 2 + 8, 2);//config version
+                        Array.Copy(BitConverter.GetBytes(uint.MaxValue), 0, Packet, header.Length + 2 + 4, 4);//capabilities
+                        Array.Copy(BitConverter.GetBytes(ushort.MaxValue), 0, Packet, header.Length + 2 + 8, 2);//config version
 
                         Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.ObserveAware)), 0, Packet, header.Length + 2 + 36, 2);
 
@@ -813,10 +802,8 @@ namespace Belvador.Mine
                             Packet[header.Length + 2 + i] = 0xFF;
                         }
 
-                        byte[] Full_IP = ParseIP(gateway.ServerHostAddress);
-
-                        Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(uint.MaxValue)), 0, Packet, header.Length + 2 + 4, 4);   // Capabilities
-                        Array.Copy(BitConverter.GetBytes((UInt16)ushort.MaxValue), 0, Packet, header.Length + 2 + 8, 2);   // Config version
+                        Array.Copy(BitConverter.GetBytes(uint.MaxValue), 0, Packet, header.Length + 2 + 4, 4);   // Capabilities
+                        Array.Copy(BitConverter.GetBytes(ushort.MaxValue), 0, Packet, header.Length + 2 + 8, 2);   // Config version
 
                         Array.Copy(ParseIP(gateway.GatewayIP), 0, Packet, header.Length + 2 + 12, 4); //GW IP
                         Array.Copy(ParseIP(gateway.GatewaySubnet), 0, Packet, header.Length + 2 + 16, 4); //GW Subnet
@@ -875,8 +862,8 @@ namespace Belvador.Mine
                             Packet[header.Length + 2 + i] = 0xFF;
                         }
 
-                        Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(uint.MaxValue)), 0, Packet, header.Length + 2 + 4, 4);        // Capabilities
-                        Array.Copy(BitConverter.GetBytes((UInt16)ushort.MaxValue), 0, Packet, header.Length + 2 + 8, 2);     // Config version
+                        Array.Copy(BitConverter.GetBytes(uint.MaxValue), 0, Packet, header.Length + 2 + 4, 4);        // Capabilities
+                        Array.Copy(BitConverter.GetBytes(ushort.MaxValue), 0, Packet, header.Length + 2 + 8, 2);     // Config version
 
                         Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.ObserveAware)), 0, Packet, header.Length + 2 + 10, 2);
 
@@ -938,9 +925,7 @@ namespace Belvador.Mine
                         hostAddress = NullTermString(gateway.Username);
                         Array.Copy(hostAddress, 0, Packet, header.Length + 2 + 128, hostAddress.Length);
 
-                        text = gateway.Password;
-
-                        hostAddress = NullTermString(text);
+                        hostAddress = NullTermString(gateway.Password);
                         Array.Copy(hostAddress, 0, Packet, header.Length + 2 + 192, hostAddress.Length);
 
                         Array.Copy(ServerHostAddress, 0, Packet, header.Length + 2 + 384, ServerHostAddress.Length);
@@ -1050,9 +1035,7 @@ namespace Belvador.Mine
             Array.Copy(ParseIP(gateway.GatewaySubnet), 0, array, num + 16, 4);
             Array.Copy(ParseIP(gateway.GatewayDNS), 0, array, num + 20, 4);
             Array.Copy(ParseIP(gateway.DefaultRouterIP), 0, array, num + 24, 4);
-            byte dhcpActive = 0;
-            dhcpActive |= (byte)1;
-            array[num + 28] = dhcpActive;
+            array[num + 28] = 1;    // DHCP active
             array[num + 29] = (byte)(gateway.DisableNetworkOnServerError ? 1 : 0);
             Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.PollInterval * 60.0)), 0, array, num + 30, 2);
             Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.ReportInterval * 60.0)), 0, array, num + 32, 4);
@@ -1267,7 +1250,7 @@ namespace Belvador.Mine
                 int byteOffset = headerLength + 2;
                 foreach (Sensor sensor in sensorsToShow)
                 {
-                    Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(sensor.SensorID)), 0, returnBuffer, byteOffset, 4);
+                    Array.Copy(BitConverter.GetBytes(sensor.SensorID), 0, returnBuffer, byteOffset, 4);
                     byteOffset += 4;
                 }
 
@@ -1291,8 +1274,8 @@ namespace Belvador.Mine
                 default:
                      {
                         gateway.Port = BitConverter.ToUInt16(configurationPage, DataHeaderLength + 10);
-                        gateway.ReportInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DataHeaderLength + 12)) / 60.0;
-                        gateway.NetworkListInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DataHeaderLength + 32)) / 60.0;
+                        gateway.ReportInterval = BitConverter.ToUInt32(configurationPage, DataHeaderLength + 12) / 60.0;
+                        gateway.NetworkListInterval = BitConverter.ToUInt32(configurationPage, DataHeaderLength + 32) / 60.0;
                         gateway.ObserveAware = BitConverter.ToUInt16(configurationPage, DataHeaderLength + 36) != 0;
 
                         if (configurationPage[DataHeaderLength + 256 + 4] == 0)// Check if index four is zero to determine if IP Address
@@ -1322,7 +1305,7 @@ namespace Belvador.Mine
                         gateway.SecondaryDNS = ExtractIP(configurationPage, DataHeaderLength + 24);
                         gateway.DefaultRouterIP = ExtractIP(configurationPage, DataHeaderLength + 28);
                         gateway.PollInterval = BitConverter.ToUInt16(configurationPage, DataHeaderLength + 94) / 60.0;
-                        gateway.ReportInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DataHeaderLength + 80)) / 60.0;
+                        gateway.ReportInterval = BitConverter.ToUInt32(configurationPage, DataHeaderLength + 80) / 60.0;
                         gateway.NetworkListInterval = Convert.ToInt32(BitConverter.ToUInt32(configurationPage, DataHeaderLength + 84) / 60);
                         gateway.ObserveAware = Convert.ToBoolean(BitConverter.ToUInt16(configurationPage, DataHeaderLength + 88));
                         gateway.Port = BitConverter.ToUInt16(configurationPage, DataHeaderLength + 90);
@@ -1338,7 +1321,7 @@ namespace Belvador.Mine
                 case eGatewayType.AMG001:
                     {
                         gateway.ObserveAware = Convert.ToBoolean(BitConverter.ToUInt16(configurationPage, DataHeaderLength + 10));
-                        gateway.ReportInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DataHeaderLength + 12)) / 60.0;
+                        gateway.ReportInterval = BitConverter.ToUInt32(configurationPage, DataHeaderLength + 12) / 60.0;
                         gateway.NetworkListInterval = Convert.ToInt32(BitConverter.ToUInt32(configurationPage, DataHeaderLength + 16) / 60);
                         gateway.Port = BitConverter.ToUInt16(configurationPage, DataHeaderLength + 20);
                         gateway.PollInterval = (BitConverter.ToUInt16(configurationPage, DataHeaderLength + 34)) / 60.0;
@@ -1354,8 +1337,8 @@ namespace Belvador.Mine
                 case eGatewayType.ETL002:
                     {
                         gateway.ObserveAware = Convert.ToBoolean(BitConverter.ToUInt16(configurationPage, DataHeaderLength + 10));
-                        gateway.ReportInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DataHeaderLength + 12)) / 60.0;    //report interval in minutes
-                        gateway.NetworkListInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DataHeaderLength + 16)) / 60.0;     //network list interval in minutes
+                        gateway.ReportInterval = BitConverter.ToUInt32(configurationPage, DataHeaderLength + 12) / 60.0;    //report interval in minutes
+                        gateway.NetworkListInterval = BitConverter.ToUInt32(configurationPage, DataHeaderLength + 16) / 60.0;     //network list interval in minutes
                         gateway.Port = BitConverter.ToUInt16(configurationPage, DataHeaderLength + 20);
                         gateway.GPSReportInterval = (BitConverter.ToUInt32(configurationPage, DataHeaderLength + 28)) / 60.0;
                         gateway.PollInterval = BitConverter.ToUInt16(configurationPage, DataHeaderLength + 34) / 60.0;
@@ -1408,8 +1391,8 @@ namespace Belvador.Mine
             gateway.GatewayDNS = ExtractIP(configurationPage, DHL + 20);
             gateway.DefaultRouterIP = ExtractIP(configurationPage, DHL + 24);
             gateway.PollInterval = BitConverter.ToUInt16(configurationPage, DHL + 30) / 60.0;
-            gateway.ReportInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DHL + 32)) / 60.0;       //report interval in minutes
-            gateway.NetworkListInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DHL + 36)) / 60.0;     //network list interval in minutes
+            gateway.ReportInterval = BitConverter.ToUInt32(configurationPage, DHL + 32) / 60.0;       //report interval in minutes
+            gateway.NetworkListInterval = BitConverter.ToUInt32(configurationPage, DHL + 36) / 60.0;     //network list interval in minutes
             gateway.Port = BitConverter.ToUInt16(configurationPage, DHL + 40);
             gateway.ObserveAware = Convert.ToBoolean(BitConverter.ToUInt16(configurationPage, DHL + 42));
 
@@ -1426,8 +1409,8 @@ namespace Belvador.Mine
             gateway.GPSReportInterval = BitConverter.ToUInt32(configurationPage, DHL + 12);
             gateway.DisableNetworkOnServerError = Convert.ToBoolean(configurationPage[DHL + 17]);
             gateway.PollInterval = BitConverter.ToUInt16(configurationPage, DHL + 18) / 60.0;
-            gateway.ReportInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DHL + 20)) / 60.0;
-            gateway.NetworkListInterval = Convert.ToDouble(BitConverter.ToUInt32(configurationPage, DHL + 24)) / 60.0;
+            gateway.ReportInterval = BitConverter.ToUInt32(configurationPage, DHL + 20) / 60.0;
+            gateway.NetworkListInterval = BitConverter.ToUInt32(configurationPage, DHL + 24) / 60.0;
             gateway.ObserveAware = Convert.ToBoolean(BitConverter.ToUInt16(configurationPage, DHL + 28));
             gateway.Port = BitConverter.ToUInt16(configurationPage, DHL + 30);
 
@@ -1456,7 +1439,7 @@ namespace Belvador.Mine
 
         private void RecordGatewayStartup(Gateway sensorGateway, InboundPacket packet)
         {
-            string gatewayFirmware = string.Format("{0}.{1}.{2}.{3}", Convert.ToInt32(packet.Payload[0]), Convert.ToInt32(packet.Payload[1]), Convert.ToInt32(packet.Payload[2]), Convert.ToInt32(packet.Payload[3]));
+            string gatewayFirmware = string.Format("{0}.{1}.{2}.{3}", packet.Payload[0], packet.Payload[1], packet.Payload[2], packet.Payload[3]);
             sensorGateway.GatewayFirmwareVersion = gatewayFirmware;
 
             switch (sensorGateway.GatewayType)
@@ -1468,7 +1451,7 @@ namespace Belvador.Mine
                 case eGatewayType.SensusCollector:
                 case eGatewayType.SensusCollector2:
                     {
-                        sensorGateway.GatewayType = (eGatewayType)(Enum.ToObject(typeof(eGatewayType), packet.MessageCount));
+                        sensorGateway.GatewayType = (eGatewayType)packet.MessageCount;
                         break;
                     }
                 case eGatewayType.AMG001:
@@ -1485,8 +1468,7 @@ namespace Belvador.Mine
                     }
                 case eGatewayType.eGatewayGPRS:
                     {
-                        byte[] sub;
-                        sub = new byte[6];
+                        byte[] sub = new byte[6];
                         Array.Copy(packet.Payload, 4, sub, 0, 6);
                         string str = BitConverter.ToString(sub).Replace("-", "");
                         sensorGateway.ExternalIdentifier = str;
@@ -1521,8 +1503,7 @@ namespace Belvador.Mine
                     }
                 default:
                     {
-                        byte[] sub;
-                        sub = new byte[6];
+                        byte[] sub = new byte[6];
                         Array.Copy(packet.Payload, 4, sub, 0, 6);
                         string externalIdentifier = BitConverter.ToString(sub).Replace("-", "");
 
@@ -1655,12 +1636,12 @@ namespace Belvador.Mine
                 if (packet.Version == 1)//Gateway UID
                 {
                     Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(0)), 0, responseBuffer, 0, 4);
-                    Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(packet.GatewayID)), 0, responseBuffer, 4, 4);
+                    Array.Copy(BitConverter.GetBytes(packet.GatewayID), 0, responseBuffer, 4, 4);
                 }
                 else //this is used int encrytion - 
                 {
-                    Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(packet.GatewayID)), 0, responseBuffer, 0, 4);
-                    Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(packet.Security)), 0, responseBuffer, 4, 4);
+                    Array.Copy(BitConverter.GetBytes(packet.GatewayID), 0, responseBuffer, 0, 4);
+                    Array.Copy(BitConverter.GetBytes(packet.Security), 0, responseBuffer, 4, 4);
                 }
 
                 responseBuffer[8] = Convert.ToByte(packet.Version);

@@ -143,9 +143,7 @@ namespace Belvador.Mine
             {
                 System.Threading.Interlocked.Increment(ref _RunningClients);
 
-                int MessageLength = Message.Length;
-
-                if (MessageLength < 16)
+                if (Message.Length < 16)
                 {
                     byte[] buff = new byte[0];
 

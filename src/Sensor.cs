@@ -195,26 +195,11 @@ namespace Belvador.Mine
         {
             byte[] data = new byte[22];
             data[0] = (byte)eMessageType.ConfigurationSetSensorCommand;
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(SensorID)), 0, data, 1, 4);
+            Array.Copy(BitConverter.GetBytes(SensorID), 0, data, 1, 4);
             data[5] = (byte)eConfigSection.General_1;
 
-            uint parentSensorID = uint.MaxValue;
-            UInt16 sensorType = (UInt16)BelvadorApplication;
-            UInt16 lockoutPeriod = 50;
-            UInt16 activeStateInterval = Convert.ToUInt16(ActiveStateInterval * 60);
-            UInt16 reportInterval = Convert.ToUInt16(ReportInterval * 60);
-
-            byte[] parent = BitConverter.GetBytes(parentSensorID);
-            byte[] sensorTypeB = BitConverter.GetBytes(sensorType);
-            byte[] lockoutPeriodB = BitConverter.GetBytes(lockoutPeriod);
-            byte[] activeStateIntervalB = BitConverter.GetBytes(activeStateInterval);
-            byte[] reportIntervalB = BitConverter.GetBytes(reportInterval);
-
-            string lockoutPeriod2 = Convert.ToString(lockoutPeriodB[0], 2);
-
             // The packet carries fixed values: parent ID all ones, lockout 50, and the constants
-            // 126, 1 and 1 at offsets 19–21. The locals declared above repeat these values and are
-            // not copied into the packet.
+            // 126, 1 and 1 at offsets 19–21.
             Array.Copy(BitConverter.GetBytes(uint.MaxValue), 0, data, 6, 4);
             Array.Copy(BitConverter.GetBytes((UInt16)BelvadorApplication), 0, data, 10, 2);
             Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(50)), 0, data, 12, 2);
@@ -237,11 +222,11 @@ namespace Belvador.Mine
         {
             byte[] data = new byte[22];
             data[0] = (byte)eMessageType.ConfigurationSetSensorCommand;
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(SensorID)), 0, data, 1, 4);
+            Array.Copy(BitConverter.GetBytes(SensorID), 0, data, 1, 4);
             data[5] = (byte)eConfigSection.General_2;
 
-            data[6] = Convert.ToByte(RetryCount); ;
-            data[7] = Convert.ToByte(Recovery); ;
+            data[6] = Convert.ToByte(RetryCount);
+            data[7] = Convert.ToByte(Recovery);
             // Each long constant supplies six bytes of 0xFF, taken from the low end of its eight
             // bytes. The int at offset 20 supplies two bytes of 0xFF, so the whole tail of the
             // 22-byte packet is filled.
@@ -257,7 +242,7 @@ namespace Belvador.Mine
         {
             byte[] data = new byte[22];
             data[0] = (byte)eMessageType.ConfigurationSetSensorCommand;
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(SensorID)), 0, data, 1, 4);
+            Array.Copy(BitConverter.GetBytes(SensorID), 0, data, 1, 4);
             data[5] = (byte)eConfigSection.Profile_1;
 
             // If the profile is neither measurement nor counter, only the six-byte header is set
@@ -295,7 +280,7 @@ namespace Belvador.Mine
         {
             byte[] data = new byte[22];
             data[0] = (byte)eMessageType.ConfigurationSetSensorCommand;
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(SensorID)), 0, data, 1, 4);
+            Array.Copy(BitConverter.GetBytes(SensorID), 0, data, 1, 4);
             data[5] = (byte)eConfigSection.Profile_2;
 
 
