@@ -142,7 +142,7 @@ namespace Belvador.Mine
                     }
 
                     //Check for gateways with auto config responding after a reset network that don't curretly have an encryption key registered. Match uid to external identifier.
-                    if (newPacket.GatewayID == uint.MaxValue && newPacket.Security == 0 && newPacket.Response == 7)
+                    if (newPacket.GatewayID == uint.MaxValue && newPacket.Security == 0 && newPacket.Response == (int)eGatewayMessageType.GatewaySettingsRequest)
                         sensorGateway = FindGatewayByExternalIdentifier(BitConverter.ToString(newPacket.Message, 16, 6).Replace("-", ""));
                     
                     //Process packet as normal
