@@ -959,122 +959,122 @@ namespace Belvador.Mine
         private byte[] GetELTEGatewayConfig(Gateway gateway, byte[] header)
         {
             byte[] ServerHostAddress = ParseIP(gateway.ServerHostAddress);
-            byte[] state = new byte[header.Length + 2 + 512];
-            Array.Copy(header, 0, state, 0, header.Length);
-            int num = header.Length + 2;
+            byte[] Packet = new byte[header.Length + 2 + 512];
+            Array.Copy(header, 0, Packet, 0, header.Length);
+            int pageStart = header.Length + 2;
             for (int i = 0; i < 512; i++)
             {
-                state[num + i] = byte.MaxValue;
+                Packet[pageStart + i] = byte.MaxValue;
             }
-            Array.Copy(ParseIP(gateway.GatewayIP), 0, state, num + 12, 4);
-            Array.Copy(ParseIP(gateway.GatewaySubnet), 0, state, num + 16, 4);
-            Array.Copy(ParseIP(gateway.GatewayDNS), 0, state, num + 20, 4);
-            Array.Copy(ParseIP(gateway.DefaultRouterIP), 0, state, num + 24, 4);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.PollInterval * 60.0)), 0, state, num + 30, 2);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.ReportInterval * 60.0)), 0, state, num + 32, 4);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.NetworkListInterval * 60.0)), 0, state, num + 36, 4);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.Port)), 0, state, num + 40, 2);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.ObserveAware)), 0, state, num + 42, 2);
+            Array.Copy(ParseIP(gateway.GatewayIP), 0, Packet, pageStart + 12, 4);
+            Array.Copy(ParseIP(gateway.GatewaySubnet), 0, Packet, pageStart + 16, 4);
+            Array.Copy(ParseIP(gateway.GatewayDNS), 0, Packet, pageStart + 20, 4);
+            Array.Copy(ParseIP(gateway.DefaultRouterIP), 0, Packet, pageStart + 24, 4);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.PollInterval * 60.0)), 0, Packet, pageStart + 30, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.ReportInterval * 60.0)), 0, Packet, pageStart + 32, 4);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.NetworkListInterval * 60.0)), 0, Packet, pageStart + 36, 4);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.Port)), 0, Packet, pageStart + 40, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.ObserveAware)), 0, Packet, pageStart + 42, 2);
             if (ServerHostAddress.Length > 32)
             {
                 throw new Exception("HostAddress for gateway: " + gateway.GatewayID + " is too long: " + ServerHostAddress.Length);
             }
-            Array.Copy(ServerHostAddress, 0, state, num + 44, ServerHostAddress.Length);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.GPSReportInterval)), 0, state, num + 170, 4);
-            byte[] bytes = NullTermString(gateway.CellAPNName);
-            if (bytes.Length > 32)
+            Array.Copy(ServerHostAddress, 0, Packet, pageStart + 44, ServerHostAddress.Length);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.GPSReportInterval)), 0, Packet, pageStart + 170, 4);
+            byte[] cellAPNName = NullTermString(gateway.CellAPNName);
+            if (cellAPNName.Length > 32)
             {
-                throw new Exception("CellAPNName for gateway: " + gateway.GatewayID + " is too long: " + bytes.Length);
+                throw new Exception("CellAPNName for gateway: " + gateway.GatewayID + " is too long: " + cellAPNName.Length);
             }
-            Array.Copy(bytes, 0, state, num + 182, bytes.Length);
-            return state;
+            Array.Copy(cellAPNName, 0, Packet, pageStart + 182, cellAPNName.Length);
+            return Packet;
         }
 
         private byte[] GetLTEGatewayConfig(Gateway gateway, byte[] header)
         {
             byte[] ServerHostAddress = ParseIP(gateway.ServerHostAddress);
-            byte[] state = new byte[header.Length + 2 + 512];
-            Array.Copy(header, 0, state, 0, header.Length);
-            int num = header.Length + 2;
+            byte[] Packet = new byte[header.Length + 2 + 512];
+            Array.Copy(header, 0, Packet, 0, header.Length);
+            int pageStart = header.Length + 2;
             for (int i = 0; i < 512; i++)
             {
-                state[num + i] = byte.MaxValue;
+                Packet[pageStart + i] = byte.MaxValue;
             }
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.GPSReportInterval)), 0, state, num + 12, 4);
-            state[num + 17] = (byte)(gateway.DisableNetworkOnServerError ? 1 : 0);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.PollInterval * 60.0)), 0, state, num + 18, 2);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.ReportInterval * 60.0)), 0, state, num + 20, 4);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.NetworkListInterval * 60.0)), 0, state, num + 24, 4);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.ObserveAware)), 0, state, num + 28, 2);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.Port)), 0, state, num + 30, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.GPSReportInterval)), 0, Packet, pageStart + 12, 4);
+            Packet[pageStart + 17] = (byte)(gateway.DisableNetworkOnServerError ? 1 : 0);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.PollInterval * 60.0)), 0, Packet, pageStart + 18, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.ReportInterval * 60.0)), 0, Packet, pageStart + 20, 4);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.NetworkListInterval * 60.0)), 0, Packet, pageStart + 24, 4);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.ObserveAware)), 0, Packet, pageStart + 28, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.Port)), 0, Packet, pageStart + 30, 2);
             if (ServerHostAddress.Length > 32)
             {
                 throw new Exception("HostAddress for gateway: " + gateway.GatewayID + " is too long: " + ServerHostAddress.Length);
             }
-            Array.Copy(ServerHostAddress, 0, state, num + 32, ServerHostAddress.Length);
-            byte[] bytes = NullTermString(gateway.CellAPNName);
-            if (bytes.Length > 32)
+            Array.Copy(ServerHostAddress, 0, Packet, pageStart + 32, ServerHostAddress.Length);
+            byte[] cellAPNName = NullTermString(gateway.CellAPNName);
+            if (cellAPNName.Length > 32)
             {
-                throw new Exception("CellAPNName for gateway: " + gateway.GatewayID + " is too long: " + bytes.Length);
+                throw new Exception("CellAPNName for gateway: " + gateway.GatewayID + " is too long: " + cellAPNName.Length);
             }
-            Array.Copy(bytes, 0, state, num + 64, bytes.Length);
-            return state;
+            Array.Copy(cellAPNName, 0, Packet, pageStart + 64, cellAPNName.Length);
+            return Packet;
         }
 
         private byte[] GetEGW4GatewayConfig(Gateway gateway, byte[] header)
         {
             byte[] ServerHostAddress = NullTermString(gateway.ServerHostAddress);
-            byte[] array = new byte[header.Length + 2 + 512];
-            Array.Copy(header, 0, array, 0, header.Length);
-            int num = header.Length + 2;
+            byte[] Packet = new byte[header.Length + 2 + 512];
+            Array.Copy(header, 0, Packet, 0, header.Length);
+            int pageStart = header.Length + 2;
             for (int i = 0; i < 512; i++)
             {
-                array[num + i] = byte.MaxValue;
+                Packet[pageStart + i] = byte.MaxValue;
             }
-            Array.Copy(ParseIP(gateway.GatewayIP), 0, array, num + 12, 4);
-            Array.Copy(ParseIP(gateway.GatewaySubnet), 0, array, num + 16, 4);
-            Array.Copy(ParseIP(gateway.GatewayDNS), 0, array, num + 20, 4);
-            Array.Copy(ParseIP(gateway.DefaultRouterIP), 0, array, num + 24, 4);
-            array[num + 28] = 1;    // DHCP active
-            array[num + 29] = (byte)(gateway.DisableNetworkOnServerError ? 1 : 0);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.PollInterval * 60.0)), 0, array, num + 30, 2);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.ReportInterval * 60.0)), 0, array, num + 32, 4);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.NetworkListInterval * 60.0)), 0, array, num + 36, 4);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.Port)), 0, array, num + 40, 2);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.ObserveAware)), 0, array, num + 42, 2);
+            Array.Copy(ParseIP(gateway.GatewayIP), 0, Packet, pageStart + 12, 4);
+            Array.Copy(ParseIP(gateway.GatewaySubnet), 0, Packet, pageStart + 16, 4);
+            Array.Copy(ParseIP(gateway.GatewayDNS), 0, Packet, pageStart + 20, 4);
+            Array.Copy(ParseIP(gateway.DefaultRouterIP), 0, Packet, pageStart + 24, 4);
+            Packet[pageStart + 28] = 1;    // DHCP active
+            Packet[pageStart + 29] = (byte)(gateway.DisableNetworkOnServerError ? 1 : 0);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.PollInterval * 60.0)), 0, Packet, pageStart + 30, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.ReportInterval * 60.0)), 0, Packet, pageStart + 32, 4);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt32(gateway.NetworkListInterval * 60.0)), 0, Packet, pageStart + 36, 4);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.Port)), 0, Packet, pageStart + 40, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.ObserveAware)), 0, Packet, pageStart + 42, 2);
             if (ServerHostAddress.Length > 32)
             {
                 throw new Exception("HostAddress for gateway: " + gateway.GatewayID + " is too long: " + ServerHostAddress.Length);
             }
-            Array.Copy(ServerHostAddress, 0, array, num + 44, ServerHostAddress.Length);
-            Array.Copy(ParseIP(string.Empty), 0, array, num + 76, 4);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(30 * 60)), 0, array, num + 80, 2);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(0 * 1000)), 0, array, num + 82, 2);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(0)), 0, array, num + 84, 2);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(502)), 0, array, num + 86, 2);
-            Array.Copy(ParseIP(string.Empty), 0, array, num + 88, 4);
-            array[num + 92] = 0;
-            array[num + 93] = 0;
-            array[num + 94] = 0;
-            array[num + 95] = 0;
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(161)), 0, array, num + 96, 2);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(161 + 1)), 0, array, num + 98, 2);
-            byte[] bytes = NullTermString("public");
-            if (bytes.Length > 32)
+            Array.Copy(ServerHostAddress, 0, Packet, pageStart + 44, ServerHostAddress.Length);
+            Array.Copy(ParseIP(string.Empty), 0, Packet, pageStart + 76, 4);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(30 * 60)), 0, Packet, pageStart + 80, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(0 * 1000)), 0, Packet, pageStart + 82, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(0)), 0, Packet, pageStart + 84, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(502)), 0, Packet, pageStart + 86, 2);
+            Array.Copy(ParseIP(string.Empty), 0, Packet, pageStart + 88, 4);
+            Packet[pageStart + 92] = 0;
+            Packet[pageStart + 93] = 0;
+            Packet[pageStart + 94] = 0;
+            Packet[pageStart + 95] = 0;
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(161)), 0, Packet, pageStart + 96, 2);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(161 + 1)), 0, Packet, pageStart + 98, 2);
+            byte[] communityString = NullTermString("public");
+            if (communityString.Length > 32)
             {
-                throw new Exception("CommunityString for gateway: " + gateway.GatewayID + " is too long: " + bytes.Length);
+                throw new Exception("CommunityString for gateway: " + gateway.GatewayID + " is too long: " + communityString.Length);
             }
-            Array.Copy(bytes, 0, array, num + 100, bytes.Length);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.SingleQueueExpiration)), 0, array, num + 132, 2);
-            Array.Copy(ParseIP(string.Empty), 0, array, num + 134, 4);
-            byte[] bytes2 = NullTermString(string.Empty);
-            if (bytes2.Length > 32)
+            Array.Copy(communityString, 0, Packet, pageStart + 100, communityString.Length);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(gateway.SingleQueueExpiration)), 0, Packet, pageStart + 132, 2);
+            Array.Copy(ParseIP(string.Empty), 0, Packet, pageStart + 134, 4);
+            byte[] trapHost = NullTermString(string.Empty);
+            if (trapHost.Length > 32)
             {
-                throw new Exception("SNMP trap host for gateway: " + gateway.GatewayID + " is too long: " + bytes2.Length);
+                throw new Exception("SNMP trap host for gateway: " + gateway.GatewayID + " is too long: " + trapHost.Length);
             }
-            Array.Copy(bytes2, 0, array, num + 138, bytes2.Length);
-            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(168)), 0, array, num + 506, 2);
-            return array;
+            Array.Copy(trapHost, 0, Packet, pageStart + 138, trapHost.Length);
+            Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(168)), 0, Packet, pageStart + 506, 2);
+            return Packet;
         }
 
 
