@@ -320,12 +320,12 @@ namespace Belvador.Mine
             {
                 int procMsgCount = 0;
                 int index = 16;
-                int PROTOCOL_VERSION = gateway.RadioFirmwareVersion.ToVersion().Major == 1 ? 1 : 2;
+                int protocolVersion = gateway.RadioFirmwareVersion.ToVersion().Major == 1 ? 1 : 2;
 
                 while (procMsgCount < packet.MessageCount && index < packet.Message.Length)
                 {
                     procMsgCount++;
-                    MSAPI msg = ParseMessage(packet.Message, packet.GatewayID, PROTOCOL_VERSION, ref index);
+                    MSAPI msg = ParseMessage(packet.Message, packet.GatewayID, protocolVersion, ref index);
 
                     //Unrecognized data
                     if (msg == null)
@@ -544,16 +544,16 @@ namespace Belvador.Mine
             uint sender_sid = (uint)e.SensorID;
             uint parent_id = (uint)e.ParentID;
             string subVersion = "";
-            byte[] Local_SubVersion = e.Payload;
+            byte[] payload = e.Payload;
 
-            if (Local_SubVersion.Length == 4)
+            if (payload.Length == 4)
             {
-                subVersion = string.Format("{0}.{1}.{2}.{3}", Local_SubVersion[0], Local_SubVersion[1], Local_SubVersion[2], Local_SubVersion[3]);
+                subVersion = string.Format("{0}.{1}.{2}.{3}", payload[0], payload[1], payload[2], payload[3]);
             }
 
-            if (Local_SubVersion.Length >= 12)
+            if (payload.Length >= 12)
             {
-                subVersion = string.Format("{0}.{1}.{2}.{3}", BitConverter.ToUInt16(Local_SubVersion, 4), BitConverter.ToUInt16(Local_SubVersion, 6), BitConverter.ToUInt16(Local_SubVersion, 8), BitConverter.ToUInt16(Local_SubVersion, 10));
+                subVersion = string.Format("{0}.{1}.{2}.{3}", BitConverter.ToUInt16(payload, 4), BitConverter.ToUInt16(payload, 6), BitConverter.ToUInt16(payload, 8), BitConverter.ToUInt16(payload, 10));
             }
 
             if (sender_sid != parent_id)
@@ -709,7 +709,7 @@ namespace Belvador.Mine
             return ResponseBuffer;
         }
 
-        private byte[] GatewayUpdates(Gateway gateway, byte[] header, long apnCSNetID)
+        private byte[] GatewayUpdates(Gateway gateway, byte[] header, long security)
         {
             if (gateway.IsDirty)
             {
@@ -1456,21 +1456,21 @@ namespace Belvador.Mine
                     }
                 case eGatewayType.AMG001:
                     {
-                        ulong tmpLnt = BitConverter.ToUInt64(packet.Payload, 4);
+                        ulong uid = BitConverter.ToUInt64(packet.Payload, 4);
 
-                        string tmpExtentedIdentifier = tmpLnt.ToString() + "|";
+                        string externalIdentifier = uid.ToString() + "|";
 
                         for (int i = 12; i < 12 + 10; i++)
-                            tmpExtentedIdentifier += (char)packet.Payload[i];
+                            externalIdentifier += (char)packet.Payload[i];
 
-                        sensorGateway.ExternalIdentifier = tmpExtentedIdentifier;
+                        sensorGateway.ExternalIdentifier = externalIdentifier;
                         break;
                     }
                 case eGatewayType.eGatewayGPRS:
                     {
-                        byte[] sub = new byte[6];
-                        Array.Copy(packet.Payload, 4, sub, 0, 6);
-                        string str = BitConverter.ToString(sub).Replace("-", "");
+                        byte[] uid = new byte[6];
+                        Array.Copy(packet.Payload, 4, uid, 0, 6);
+                        string str = BitConverter.ToString(uid).Replace("-", "");
                         sensorGateway.ExternalIdentifier = str;
                         break;
                     }
@@ -1503,9 +1503,9 @@ namespace Belvador.Mine
                     }
                 default:
                     {
-                        byte[] sub = new byte[6];
-                        Array.Copy(packet.Payload, 4, sub, 0, 6);
-                        string externalIdentifier = BitConverter.ToString(sub).Replace("-", "");
+                        byte[] uid = new byte[6];
+                        Array.Copy(packet.Payload, 4, uid, 0, 6);
+                        string externalIdentifier = BitConverter.ToString(uid).Replace("-", "");
 
                         if (packet.MessageCount == 4)
                         {

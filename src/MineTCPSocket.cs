@@ -84,21 +84,21 @@ namespace Belvador.Mine
                 if (ServerInstance.IsServerRunning)
                 {
                     //create a new TcpClient for this request and listen for the next one
-                    TcpListener client = (TcpListener)ar.AsyncState;
-                    TcpClient cli = null;
+                    TcpListener listener = (TcpListener)ar.AsyncState;
+                    TcpClient client = null;
                     try
                     {
-                        cli = client.EndAcceptTcpClient(ar);
+                        client = listener.EndAcceptTcpClient(ar);
                     }
                     catch (Exception ex)
                     {
                         ServerInstance.OnLogException(ex, "MineTCPSocket.HandleTCPRequestAsync(IAsyncResult ar) -> TcpListener.EndAcceptTcpClient(ar)");
                     }
 
-                    client.BeginAcceptTcpClient(HandleTCPRequestAsync, client);
+                    listener.BeginAcceptTcpClient(HandleTCPRequestAsync, listener);
 
-                    if (cli != null)
-                        HandleTCPClientComm(cli);
+                    if (client != null)
+                        HandleTCPClientComm(client);
                 }
             }
             catch (Exception ex)
