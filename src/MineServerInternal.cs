@@ -288,7 +288,7 @@ namespace Belvador.Mine
                         }
                         else
                         {
-                            responseBufferWithAdditionalData = ReturnStartupPacketEDHCe(sensorGateway, packet, responseBuffer);
+                            responseBufferWithAdditionalData = ReturnStartupPacketECDHE(sensorGateway, packet, responseBuffer);
                         }
                         saveGateway = true;
                     }
@@ -1548,7 +1548,7 @@ namespace Belvador.Mine
             return Packet;
         }
 
-        internal byte[] ReturnStartupPacketEDHCe(Gateway gateway, InboundPacket packet, byte[] header)
+        internal byte[] ReturnStartupPacketECDHE(Gateway gateway, InboundPacket packet, byte[] header)
         {
             byte[] Packet;
 

@@ -72,8 +72,8 @@ namespace BelvadorApi
             if (ProfileType((ushort)profileID) == eApplicationProfileType.Counter)
                 return new SensorApplication(name, value);
 
-            int unused = 64 - 8 * length;
-            return new SensorApplication(name, (long)(value << unused) >> unused);
+            int unusedBits = 64 - 8 * length;
+            return new SensorApplication(name, (long)(value << unusedBits) >> unusedBits);
         }
     }
 
