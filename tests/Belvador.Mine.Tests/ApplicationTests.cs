@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Belvador.Mine;
 using BelvadorApi;
 using Xunit;
 using static Belvador.Mine.Tests.GatewaySide;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using Belvador.Mine;
 using Org.BouncyCastle.Crypto.Digests;
 using Xunit;
 using static Belvador.Mine.Tests.GatewaySide;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using Belvador.Mine;
 using Xunit;
 
 namespace Belvador.Mine.Tests
